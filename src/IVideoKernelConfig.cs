@@ -1,0 +1,8 @@
+namespace Nordetra.Video.Kernel
+{
+    public interface IVideoKernelConfig
+    {
+        string QueueConnectionString{get;}
+        string VideoEncodingWorkingDirectory{get;}
+    }
+}
