@@ -81,7 +81,7 @@ namespace Nordetra.Video.Kernel
                     throw new ArgumentException("No queue connection string specified");
 
                 ConnectionFactory cf = new ConnectionFactory();
-                cf.Protocol = Protocols.FromEnvironment();
+                cf.Protocol = Protocols.DefaultProtocol;
                 cf.HostName = _rabbitMQUrl.Host;
                 cf.RequestedHeartbeat = 10;
 
@@ -95,7 +95,7 @@ namespace Nordetra.Video.Kernel
                 IModel channel = conn.CreateModel();
                 conn.AutoClose = true;
 
-                Hashtable queueArgs = new Hashtable();
+                Dictionary<string, object> queueArgs = new Dictionary<string, object>();
 
                 if (_rabbitMQUrl.XHaPolicy == XHaPolicy.All)
                     queueArgs["x-ha-policy"] = "all";
@@ -134,7 +134,7 @@ namespace Nordetra.Video.Kernel
 
                 while (!_consumerCancel.Token.IsCancellationRequested)
                 {
-                    Object result;
+                    BasicDeliverEventArgs result;
                     bool dequeueResult = false;
 
                     try
