@@ -1,0 +1,48 @@
+using System;
+using System.IO;
+using System.Reflection;
+
+using Nordetra.Data;
+using Xunit;
+
+namespace Nordetra.Video.Kernel.Tests
+{
+    public class PartsTests
+    {
+        [Fact]
+        public void CleanDeletesExpiredFilesAndKeepsFreshOnes()
+        {
+            string directory = Directory.CreateTempSubdirectory().FullName;
+            string existing = Path.Combine(directory, "existing.mp4");
+            string expired = Path.Combine(directory, "expired.mp4");
+            File.WriteAllText(existing, "");
+            File.WriteAllText(expired, "");
+
+            DataFileExpirationManager manager = new DataFileExpirationManager(directory);
+            typeof(DataFileExpirationManager).GetField("_defaultTTL", BindingFlags.NonPublic | BindingFlags.Instance)
+                .SetValue(manager, TimeSpan.FromHours(-1));
+            manager.Add(expired);
+            manager.Clean();
+
+            Assert.True(File.Exists(existing));
+            Assert.False(File.Exists(expired));
+            Directory.Delete(directory, true);
+        }
+
+        [Fact]
+        public void UrlBuilderReadsCredentialsHostAndHaPolicy()
+        {
+            RabbitMQUrlBuilder full = new RabbitMQUrlBuilder("amqp://user:secret@broker.example/?x-ha-policy=all");
+            Assert.Equal("user", full.Username);
+            Assert.Equal("secret", full.Password);
+            Assert.Equal("broker.example", full.Host);
+            Assert.Equal(XHaPolicy.All, full.XHaPolicy);
+
+            RabbitMQUrlBuilder plain = new RabbitMQUrlBuilder("amqp://localhost/");
+            Assert.Null(plain.Username);
+            Assert.Null(plain.Password);
+            Assert.Equal("localhost", plain.Host);
+            Assert.Equal(XHaPolicy.None, plain.XHaPolicy);
+        }
+    }
+}
