@@ -25,16 +25,20 @@ namespace Nordetra.Video.Kernel
 
         public void Clean()
         {
-            foreach (KeyValuePair<string, DateTime> kvp in _fileTTL)
+            lock (_fileTTL)
             {
-                if (kvp.Value < DateTime.UtcNow)
-                    File.Delete(kvp.Key);
+                foreach (KeyValuePair<string, DateTime> kvp in _fileTTL)
+                {
+                    if (kvp.Value < DateTime.UtcNow)
+                        File.Delete(kvp.Key);
+                }
             }
         }
 
         public void Add(string filename)
         {
-            _fileTTL[filename] = DateTime.UtcNow.Add(_defaultTTL);
+            lock (_fileTTL)
+                _fileTTL[filename] = DateTime.UtcNow.Add(_defaultTTL);
         }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Reflection;
+using System.Threading.Tasks;
 
 using Nordetra.Data;
 using Xunit;
@@ -19,6 +20,17 @@ namespace Nordetra.Video.Kernel.Tests
             File.WriteAllText(expired, "");
 
             DataFileExpirationManager manager = new DataFileExpirationManager(directory);
+
+            // the consumer adds files while the timer cleans
+            Task adding = Task.Run(delegate
+            {
+                for (int i = 0; i < 10000; i++)
+                    manager.Add(Path.Combine(directory, i + ".mp4"));
+            });
+            while (!adding.IsCompleted)
+                manager.Clean();
+            adding.Wait();
+
             typeof(DataFileExpirationManager).GetField("_defaultTTL", BindingFlags.NonPublic | BindingFlags.Instance)
                 .SetValue(manager, TimeSpan.FromHours(-1));
             manager.Add(expired);
