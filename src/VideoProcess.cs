@@ -202,7 +202,7 @@ namespace Nordetra.Video.Kernel
         private string getResponseFilenameExtension(HttpWebResponse response)
         {
             Regex reFilename = new Regex(@"attachment; filename=\""(?<filename>[^\""]*)\""");
-            Match m = reFilename.Match(response.Headers["content-disposition"]);
+            Match m = reFilename.Match(response.Headers["content-disposition"] ?? string.Empty);
 
             if (m.Success)
             {

@@ -91,8 +91,12 @@ namespace Nordetra.Video.Kernel.Tests
                     run("ffprobe", "-v error -select_streams v:0 -show_entries stream=codec_name,height -of csv=p=0 " + outputFile)));
             }
 
-            // the three outputs stay, the downloaded input is deleted
-            Assert.True(SpinWait.SpinUntil(() => Directory.GetFiles(_directory).Length == 3, 10000));
+            // an input served without a Content-Disposition header is transcoded too
+            publish(new { JobId = jobId, InputUrl = _url + "clip", ResponseUrl = _url + "responses", Formats = new string[] { "SD" } });
+            Assert.Equal("LastFormat", nextResponse().GetProperty("Status").GetString());
+
+            // the four outputs stay, the downloaded inputs are deleted
+            Assert.True(SpinWait.SpinUntil(() => Directory.GetFiles(_directory).Length == 4, 10000));
         }
 
         [Fact]
@@ -153,9 +157,10 @@ namespace Nordetra.Video.Kernel.Tests
                 using (StreamReader reader = new StreamReader(context.Request.InputStream))
                     _responses.Add(JsonDocument.Parse(reader.ReadToEnd()).RootElement);
             }
-            else if (context.Request.Url.AbsolutePath == "/clip.mov")
+            else if (context.Request.Url.AbsolutePath.StartsWith("/clip"))
             {
-                context.Response.AddHeader("Content-Disposition", "attachment; filename=\"clip.mov\"");
+                if (context.Request.Url.AbsolutePath == "/clip.mov")
+                    context.Response.AddHeader("Content-Disposition", "attachment; filename=\"clip.mov\"");
                 byte[] clip = File.ReadAllBytes(_clip);
                 context.Response.OutputStream.Write(clip, 0, clip.Length);
             }
