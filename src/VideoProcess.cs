@@ -217,23 +217,24 @@ namespace Nordetra.Video.Kernel
         private string download(string url)
         {
             HttpWebRequest req = (HttpWebRequest)WebRequest.Create(url);
-            HttpWebResponse resp = (HttpWebResponse)req.GetResponse();
-
-            string result = getFilename(getResponseFilenameExtension(resp));
-
-            using (Stream respStream = resp.GetResponseStream())
+            using (HttpWebResponse resp = (HttpWebResponse)req.GetResponse())
             {
-                using (FileStream fs = new FileStream(result, FileMode.CreateNew, FileAccess.Write, FileShare.None))
-                {
-                    const int BUF_SIZE = 4096;
-                    byte[] buf = new byte[BUF_SIZE];
-                    int len = 0;
-                    while ((len = respStream.Read(buf, 0, buf.Length)) > 0)
-                        fs.Write(buf, 0, len);
-                }
-            }
+                string result = getFilename(getResponseFilenameExtension(resp));
 
-            return result;
+                using (Stream respStream = resp.GetResponseStream())
+                {
+                    using (FileStream fs = new FileStream(result, FileMode.CreateNew, FileAccess.Write, FileShare.None))
+                    {
+                        const int BUF_SIZE = 4096;
+                        byte[] buf = new byte[BUF_SIZE];
+                        int len = 0;
+                        while ((len = respStream.Read(buf, 0, buf.Length)) > 0)
+                            fs.Write(buf, 0, len);
+                    }
+                }
+
+                return result;
+            }
         }
 
         private void transcode(IModel channel, BasicDeliverEventArgs args)
