@@ -134,12 +134,12 @@ namespace Nordetra.Video.Kernel
 
                 while (!_consumerCancel.Token.IsCancellationRequested)
                 {
-                    BasicDeliverEventArgs result;
+                    BasicDeliverEventArgs args;
                     bool dequeueResult = false;
 
                     try
                     {
-                        dequeueResult = consumer.Queue.Dequeue(0, out result);
+                        dequeueResult = consumer.Queue.Dequeue(0, out args);
                     }
                     catch (EndOfStreamException)
                     {
@@ -150,8 +150,6 @@ namespace Nordetra.Video.Kernel
 
                     if (dequeueResult)
                     {
-                        BasicDeliverEventArgs args = (BasicDeliverEventArgs)result;
-
                         transcode(channel, args);
 
                         channel.BasicAck(args.DeliveryTag, false);
