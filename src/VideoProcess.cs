@@ -353,7 +353,7 @@ namespace Nordetra.Video.Kernel
             }
 
             Diag.Utility.Trace(TraceEventType.Critical, (int)Diag.TraceIds.VideoProcessCrashed,
-                message: string.Format("VideoProcess crashed."));
+                message: "VideoProcess crashed.");
         }
 
         protected override void OnCrashed()
